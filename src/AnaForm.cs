@@ -71,8 +71,8 @@ namespace DRALETO.RasterCevirici
             // If the icon cannot be extracted, the default icon stays.
             try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
             Kur();
-            DilUygula();
             gdalHata = Gdal.Hazirla();
+            DilUygula();
             // Without GDAL, adding, converting and dropping are all switched off and the error is
             // logged.
             if (gdalHata != null) { Kayit(gdalHata); btnEkle.Enabled = btnDonustur.Enabled = false; AllowDrop = liste.AllowDrop = lblBos.AllowDrop = false; }
