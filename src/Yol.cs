@@ -32,7 +32,7 @@ namespace DRALETO.RasterCevirici
         /// </summary>
         public static string GeciciKlasor(string klasor)
         {
-            string k = Path.Combine(Ascii(Path.GetFullPath(klasor)) ?? Path.GetTempPath(), "~draleto_" + Guid.NewGuid().ToString("N"));
+            string k = Path.Combine(Ascii(klasor) ?? Path.GetTempPath(), "~draleto_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(k);
             return k;
         }

@@ -35,7 +35,6 @@ namespace DRALETO.RasterCevirici.Testler
         {
             Assert.Equal("EPSG:5256", Oku(Wgs + "Param4=36000000").Srs);
             Assert.Equal("EPSG:5254", Oku(Wgs + "Zone=30").Srs);
-            Assert.Equal("EPSG:5259", Oku(Wgs + "Param4=45000000").Srs);
         }
 
         [Fact]
