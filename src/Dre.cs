@@ -27,7 +27,7 @@ namespace DRALETO.RasterCevirici
             // Missing or unparsable keys read as 0, so 0 means absent below.
             double Sayi(string a) => double.TryParse(d.ContainsKey(a) ? d[a] : "",
                 NumberStyles.Float, CultureInfo.InvariantCulture, out double v) ? v : 0;
-            int Ti(string a) => (int)Math.Round(Sayi(a));
+            int Tam(string a) => (int)Math.Round(Sayi(a));
             string bolum = "";
             Encoding enc;
             // Falls back to the system default when this code page cannot be loaded.
@@ -45,13 +45,13 @@ namespace DRALETO.RasterCevirici
                 }
             }
             // An explicit EPSGCode overrides all parameters.
-            if (Ti("EPSGCode") > 0) return new Sonuc { Srs = "EPSG:" + Ti("EPSGCode"), Ad = "EPSG:" + Ti("EPSGCode") + " (DRE)" };
+            if (Tam("EPSGCode") > 0) return new Sonuc { Srs = "EPSG:" + Tam("EPSGCode"), Ad = "EPSG:" + Tam("EPSGCode") + " (DRE)" };
 
-            int pr = Ti("Projeksiyon"), datum = Ti("DatumEPSGCode");
+            int pr = Tam("Projeksiyon"), datum = Tam("DatumEPSGCode");
             double param0 = Sayi("Param0"), param1 = Sayi("Param1"), param2 = Sayi("Param2");
             double X0 = Sayi("Param6"), Y0 = Sayi("Param7"), orta = OrtaMeridyen(Sayi("Param4"));
             // Zone is read as the central meridian in degrees when Param4 gives none.
-            if (orta == 0) orta = Ti("Zone");
+            if (orta == 0) orta = Tam("Zone");
             if (pr != 3 || orta == 0 || param0 == 0)
                 return new Sonuc { Uyari = Dil.T("DRE'deki projeksiyon tanınmadı; EPSG kodunu elle girin.", "The projection in the DRE was not recognised; enter the EPSG code.") };
 
@@ -65,14 +65,14 @@ namespace DRALETO.RasterCevirici
                 return new Sonuc { Srs = "EPSG:" + (5253 + (zone - 27) / 3), Ad = "TUREF / TM" + zone + " (DRE)" };
 
             var inv = CultureInfo.InvariantCulture;
-            // A PROJ string, despite the name. A scale of 0 is treated as 1.
-            string wkt = string.Format(inv,
+            // A scale of 0 is treated as 1.
+            string proj = string.Format(inv,
                 "+proj=tmerc +lat_0=0 +lon_0={0} +k={1} +x_0={2} +y_0={3} +a={4} +b={5} {6}+units=m +no_defs",
                 orta, param2 == 0 ? 1 : param2, X0, Y0, param0, param1,
                 wgs ? "+towgs84=0,0,0 " : "");
             return new Sonuc
             {
-                Srs = wkt,
+                Srs = proj,
                 Ad = string.Format(inv, "TM{0} (DRE)", orta),
                 Uyari = wgs ? null : Dil.T("DRE'deki datumun WGS84 dönüşümü bilinmiyor; altlıkta birkaç yüz metre kayma olabilir.",
                                            "The DRE datum has no known WGS84 transformation; the basemap may be offset by a few hundred metres.")
