@@ -2,10 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace DRALETO.RasterCevirici
@@ -362,7 +364,7 @@ namespace DRALETO.RasterCevirici
             i.Satir.SubItems[1].Text = b == null ? "…" : b.Dem ? "DEM" : (b.Ortofoto ? Dil.T("Ortofoto", "Orthophoto") : "?");
             // Grouping follows the interface language, for example 12,345 in en-GB and 12.345 in
             // tr-TR.
-            i.Satir.SubItems[2].Text = b == null ? "" : string.Format(Dil.En ? System.Globalization.CultureInfo.GetCultureInfo("en-GB") : System.Globalization.CultureInfo.GetCultureInfo("tr-TR"), "{0:N0} × {1:N0} · {2}", b.En, b.Boy, Donusturucu.PikselYazi(b.PikselX));
+            i.Satir.SubItems[2].Text = b == null ? "" : string.Format(Dil.En ? CultureInfo.GetCultureInfo("en-GB") : CultureInfo.GetCultureInfo("tr-TR"), "{0:N0} × {1:N0} · {2}", b.En, b.Boy, Donusturucu.PikselYazi(b.PikselX));
             // A passed durum overrides the computed status; it is used for progress and cancel
             // text.
             i.Satir.SubItems[3].Text = durum ?? (i.Hata != null ? Dil.T("Hata: ", "Error: ") + i.Hata
@@ -372,7 +374,7 @@ namespace DRALETO.RasterCevirici
         }
 
         // ---------- dönüştürme ----------
-        async System.Threading.Tasks.Task Donustur()
+        async Task Donustur()
         {
             // This filter must match the one that enables Convert in Durumlar. Finished files are
             // skipped, while files that failed in an earlier run are retried.
@@ -407,7 +409,7 @@ namespace DRALETO.RasterCevirici
                 var t0 = sw.Elapsed;
                 try
                 {
-                    var sonuc = await System.Threading.Tasks.Task.Run(() => Donusturucu.Cevir(i.Yol, i.Bilgi, ayar,
+                    var sonuc = await Task.Run(() => Donusturucu.Cevir(i.Yol, i.Bilgi, ayar,
                         (p, m) => ui.Post(_ =>
                         {
                             if (m != null) mesaj = m;
@@ -415,7 +417,7 @@ namespace DRALETO.RasterCevirici
                             // For example, the second of four files (no = 1) at p = 0.5 gives (1 +
                             // 0.5) / 4 * 1000 = 375. The clamp keeps the value within
                             // cubuk.Maximum.
-                            cubuk.Value = Math.Max(0, Math.Min(1000, (int)((no + p) / sira.Count * 1000.0)));
+                            cubuk.Value = Math.Max(0, Math.Min(cubuk.Maximum, (int)((no + p) / sira.Count * cubuk.Maximum)));
                             lblDurum.Text = string.Format("{0}/{1} · {2}", no + 1, sira.Count, mesaj);
                             // p is a fraction of the current file, so 0.42 shows as "42%".
                             SatirYaz(i, string.Format("{0:0}% · {1}", p * 100, mesaj));
@@ -424,7 +426,7 @@ namespace DRALETO.RasterCevirici
                     i.Bitti = true; i.Cikti = sonCikti = sonuc.Yol; tamam++;
                     foreach (string u in sonuc.Uyari) Kayit("   ⚠ " + u);
                     Kayit("   ✓ " + sonuc.Yol);
-                    Kayit("     " + sonuc.Ozet + string.Format(System.Globalization.CultureInfo.InvariantCulture, " · {0:0} s", (sw.Elapsed - t0).TotalSeconds));
+                    Kayit("     " + sonuc.Ozet + string.Format(CultureInfo.InvariantCulture, " · {0:0} s", (sw.Elapsed - t0).TotalSeconds));
                 }
                 catch (OperationCanceledException)
                 {
@@ -439,7 +441,7 @@ namespace DRALETO.RasterCevirici
             }
             calisiyor = false;
             // After a cancel the bar stays where it stopped; otherwise it is filled.
-            cubuk.Value = iptal.IsCancellationRequested ? cubuk.Value : 1000;
+            cubuk.Value = iptal.IsCancellationRequested ? cubuk.Value : cubuk.Maximum;
             lblDurum.Text = iptal.IsCancellationRequested ? Dil.T("İptal edildi.", "Cancelled.")
                 : string.Format(Dil.T("{0} dosya çevrildi{1} · {2:0} s", "{0} file(s) converted{1} · {2:0} s"), tamam, hata > 0 ? Dil.T(", " + hata + " hata", ", " + hata + " error(s)") : "", sw.Elapsed.TotalSeconds);
             Durumlar();
@@ -453,7 +455,7 @@ namespace DRALETO.RasterCevirici
         static string Kisa(string m)
         {
             m = m.Replace("\r", " ").Replace("\n", " ");
-            // Messages become one line of at most 158 characters; a 200-character message keeps
+            // Messages become one line of at most 160 characters; a 200-character message keeps
             // its first 157 characters plus "…".
             return m.Length <= 160 ? m : m.Substring(0, 157) + "…";
         }
