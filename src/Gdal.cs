@@ -65,10 +65,10 @@ namespace DRALETO.RasterCevirici
             psi.EnvironmentVariables["PROJ_NETWORK"] = "OFF";
             psi.EnvironmentVariables["GDAL_NUM_THREADS"] = "ALL_CPUS";
             psi.EnvironmentVariables["GDAL_CACHEMAX"] = "1024";
-            // Olmamalı: driver kısıtlama, hata ayıklama çıkışı, .aux, python ayarı
-            foreach (string v in new[] { "GDAL_SKIP", "CPL_DEBUG", "GDAL_PAM_ENABLED", "PYTHONHOME", "PYTHONPATH" })
+            // Olmamalı: driver kısıtlama, hata ayıklama çıkışı, python ayarı
+            foreach (string v in new[] { "GDAL_SKIP", "CPL_DEBUG", "PYTHONHOME", "PYTHONPATH" })
                 psi.EnvironmentVariables.Remove(v);
-            // Removed above and set again here so no .aux.xml sidecars are written next to inputs.
+            // No .aux.xml sidecars are written next to inputs.
             psi.EnvironmentVariables["GDAL_PAM_ENABLED"] = "NO";
 
             using (var p = new Process { StartInfo = psi })
