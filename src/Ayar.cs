@@ -1,6 +1,3 @@
-using System;
-using System.Windows.Forms;
-
 namespace DRALETO.RasterCevirici
 {
     /// <summary>Converter options entered by the operator.</summary>

@@ -187,7 +187,7 @@ namespace DRALETO.RasterCevirici
                 // One value per band per line. Unparsable text becomes -1, which counts as neither
                 // colour.
                 var sayilar = deger.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
-                    .Select(s => { int n; return int.TryParse(s.Trim(), out n) ? n : -1; }).ToArray();
+                    .Select(s => int.TryParse(s.Trim(), out int n) ? n : -1).ToArray();
                 // Near-white is 245–255 on every band and near-black is 0–10. A tie, including no
                 // match at all, means white.
                 if (sayilar.Length >= 3 && sayilar.All(n => n >= 245)) beyaz++;
